@@ -39,6 +39,7 @@ namespace GyStationNet.Tests
         }
 
         public void Dispose() => File.Delete(_playedWav);
+
         public event PropertyChangedEventHandler PropertyChanged;
         public event EventHandler MaxRecordingTimeExceeded;
         public CaptureSessionState CurrentState { get; private set; } = new WatingForAreaSelect();
@@ -48,20 +49,20 @@ namespace GyStationNet.Tests
         public TimeSpan MaxRecordingTime { get; private set; }
         public bool CanFinishRecording { get; private set; } = true;
         public IObservable<string> Error => null;
-        public void StartRecording(CaptureArea area) => _calls.Enqueue(area);
-        public void PauseRecording() => _calls.Enqueue("PauseRecording");
-        public void ResumeRecording() => _calls.Enqueue("ResumeRecording");
-        public Task FinishRecording(bool openBrowser) => Log("FinishRecording " + openBrowser);
-        public Task Cancel() => Log("Cancel");
-        public void FinishSession() => _calls.Enqueue("FinishSession");
-        public bool LoadPlaySound(bool defaultValue) => _playSound;
-        public bool LoadOpenBrowser(bool defaultValue) => _openBrowser;
-        public void OpenURLInBrowser(string url) => _calls.Enqueue("OpenURLInBrowser " + url);
-        public void SendBalloonMessage(string title, string message) => _calls.Enqueue(title + " | " + message);
-        public Task SetClipboardText(string text) => Log("SetClipboardText " + text);
-        public void LaunchGyazo() => _calls.Enqueue("LaunchGyazo");
-        public void PlaceRecorderControl(CaptureArea area) => _calls.Enqueue(Tuple.Create("RecorderControl", area));
-        public void PlaceProgressBar(CaptureArea area) => _calls.Enqueue(Tuple.Create("ProgressBar", area));
+        void ICaptureSession.StartRecording(CaptureArea area) => _calls.Enqueue(area);
+        void ICaptureSession.PauseRecording() => _calls.Enqueue("PauseRecording");
+        void ICaptureSession.ResumeRecording() => _calls.Enqueue("ResumeRecording");
+        Task ICaptureSession.FinishRecording(bool openBrowser) => Log("FinishRecording " + openBrowser);
+        Task ICaptureSession.Cancel() => Log("Cancel");
+        void ICaptureSession.FinishSession() => _calls.Enqueue("FinishSession");
+        bool ISettingStore.LoadPlaySound(bool defaultValue) => _playSound;
+        bool ISettingStore.LoadOpenBrowser(bool defaultValue) => _openBrowser;
+        void IShellService.OpenURLInBrowser(string url) => _calls.Enqueue("OpenURLInBrowser " + url);
+        void IShellService.SendBalloonMessage(string title, string message) => _calls.Enqueue(title + " | " + message);
+        Task IShellService.SetClipboardText(string text) => Log("SetClipboardText " + text);
+        void IShellService.LaunchGyazo() => _calls.Enqueue("LaunchGyazo");
+        void CaptureSessionViewModel.IControlPlacer.PlaceRecorderControl(CaptureArea area) => _calls.Enqueue(Tuple.Create("RecorderControl", area));
+        void CaptureSessionViewModel.IControlPlacer.PlaceProgressBar(CaptureArea area) => _calls.Enqueue(Tuple.Create("ProgressBar", area));
 
         private Task Log(string call)
         {
