@@ -187,7 +187,7 @@ namespace GyStationNet.Tests
 
             Assert.True(await WaitUntil(() => _calls.Contains("FinishSession")));
             Assert.Equal(new[] { shown, "SetClipboardText clipboard-url", "FinishSession" }, _calls);
-            Assert.True(SoundPlayed());
+            Assert.True(await WaitUntil(SoundPlayed));
         }
 
         [Fact]
